@@ -352,7 +352,7 @@ namespace MelraNo
                 if (key is null) return;
                 if (enable)
                 {
-                    var loc = System.Reflection.Assembly.GetEntryAssembly()?.Location ?? "";
+                    var loc = Environment.ProcessPath ?? "";
                     key.SetValue("365倒计时", $"\"{loc}\"", Microsoft.Win32.RegistryValueKind.String);
                 }
                 else if (key.GetValue("365倒计时") is not null)
