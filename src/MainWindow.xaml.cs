@@ -3,12 +3,14 @@
  * topmost, border, transparency, background, buttons) and shows the remaining time in the
  * settings' font, with the date label above it in date mode. CountdownTimer never finishes by
  * itself, so a DispatcherTimer polls GetRemaining, refreshes the text and calls Finish when a
- * running countdown reaches zero. Saved settings are applied in place, except a change of
+ * running countdown reaches zero; the same ticking plays the staged reminders. Saved settings are applied in place, except a change of
  * transparency, which WPF takes only before a window is shown: the window is then replaced by a
  * new one. Closing stores the window's position and size.
  */
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
+using System.Media;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -26,6 +28,8 @@ namespace MelraNo
         private readonly AppSettings _settings;
         private readonly CountdownTimer _timer = new();
         private readonly DispatcherTimer _ticker = new() { Interval = TimeSpan.FromMilliseconds(200) };
+        /// <summary>Reminder stages that have acted in the current run.</summary>
+        private readonly HashSet<ReminderStage> _remindedStages = new();
 
         public MainWindow(AppSettings settings)
         {
@@ -116,14 +120,40 @@ namespace MelraNo
         private void ResetRun()
         {
             _timer.Reset();
+            // 新一轮：提醒可再次触发，文字恢复原色
+            _remindedStages.Clear();
+            CountText.Foreground = _settings.TextBrush;
         }
 
         private void OnTick()
         {
             var remaining = _timer.GetRemaining();
+            if (_timer.State == CountdownState.Running && _timer.Mode == CountdownMode.Duration)
+                Remind(remaining);
             if (_timer.State == CountdownState.Running && remaining <= TimeSpan.Zero)
                 _timer.Finish();
             Refresh();
+        }
+
+        /// <summary>
+        /// Each enabled stage acts once per run when the shown seconds reach its SecondsBeforeEnd.
+        /// A stage longer than the whole run never acts, so a short countdown does not start with
+        /// it. Example: in a 90 s run the default stages sound at 60, 30 and 10 s, and turn the text
+        /// orange-red at 30 s and red at 10 s.
+        /// </summary>
+        private void Remind(TimeSpan remaining)
+        {
+            var seconds = Math.Ceiling(remaining.TotalSeconds);
+            foreach (var stage in _settings.Reminders)
+            {
+                if (!stage.Enabled || seconds > stage.SecondsBeforeEnd || stage.SecondsBeforeEnd > _timer.Total.TotalSeconds
+                    || !_remindedStages.Add(stage))
+                    continue;
+                if (stage.UseSound)
+                    SystemSounds.Exclamation.Play();
+                if (stage.ChangeColor)
+                    CountText.Foreground = new SolidColorBrush(AppSettings.ParseColor(stage.ColorHex, Colors.OrangeRed));
+            }
         }
 
         /// <summary>
