@@ -3,7 +3,8 @@
  * topmost, border, transparency, background, buttons) and shows the remaining time in the
  * settings' font, with the date label above it in date mode. CountdownTimer never finishes by
  * itself, so a DispatcherTimer polls GetRemaining, refreshes the text and calls Finish when a
- * running countdown reaches zero; the same ticking plays the staged reminders. Saved settings are applied in place, except a change of
+ * running countdown reaches zero; the same ticking plays the staged reminders and drives the daily
+ * scheduled shutdowns, whose next time is shown under the countdown. Saved settings are applied in place, except a change of
  * transparency, which WPF takes only before a window is shown: the window is then replaced by a
  * new one. Closing stores the window's position and size.
  */
@@ -30,11 +31,14 @@ namespace MelraNo
         private readonly DispatcherTimer _ticker = new() { Interval = TimeSpan.FromMilliseconds(200) };
         /// <summary>Reminder stages that have acted in the current run.</summary>
         private readonly HashSet<ReminderStage> _remindedStages = new();
+        private readonly ShutdownManager _shutdown;
 
         public MainWindow(AppSettings settings)
         {
             InitializeComponent();
             _settings = settings;
+            // The list itself, so that plans edited in the settings dialog count on the next Tick.
+            _shutdown = new ShutdownManager(_settings.Shutdowns);
 
             Width = _settings.Width;
             Height = _settings.Height;
@@ -76,6 +80,7 @@ namespace MelraNo
             // window can still be dragged, resized and right-clicked there.
             Background = _settings.TransparentBackground ? new SolidColorBrush(Color.FromArgb(1, 0, 0, 0)) : _settings.BackgroundBrush;
             ButtonBar.Visibility = _settings.ShowButtons ? Visibility.Visible : Visibility.Collapsed;
+            _shutdown.GraceSeconds = _settings.ShutdownGraceSeconds;
 
             ApplyFont(CountText, _settings.FontFamily, _settings.FontSize, _settings.FontStyle, _settings.TextBrush);
             ApplyFont(LabelText, _settings.DateLabelFontFamily, _settings.DateLabelFontSize, _settings.DateLabelFontStyle,
@@ -127,6 +132,7 @@ namespace MelraNo
 
         private void OnTick()
         {
+            _shutdown.Tick();
             var remaining = _timer.GetRemaining();
             if (_timer.State == CountdownState.Running && _timer.Mode == CountdownMode.Duration)
                 Remind(remaining);
@@ -176,6 +182,10 @@ namespace MelraNo
             };
             BtnStartPause.Content = action;
             MenuStartPause.Header = action;
+
+            var next = _shutdown.NextShutdownTime();
+            NextShutdownText.Text = next is DateTime n ? $"下一次定时关机 {n:HH:mm}" : "";
+            NextShutdownText.Visibility = next is null ? Visibility.Collapsed : Visibility.Visible;
         }
 
         // ----- Commands (buttons and right-click menu) ------------------
@@ -195,6 +205,8 @@ namespace MelraNo
             ResetRun();
             Refresh();
         }
+
+        private void CancelShutdown_Click(object sender, RoutedEventArgs e) => ShutdownManager.CancelPending();
 
         private void Settings_Click(object sender, RoutedEventArgs e)
         {
