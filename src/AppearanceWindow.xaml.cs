@@ -50,8 +50,6 @@ namespace MelraNo
 
         private void UpdatePreview()
         {
-            // Change events fire while InitializeComponent is still building the controls.
-            if (Preview == null || ColorPick == null) return;
             MainWindow.ApplyFont(Preview, Family, Size, StyleName, new SolidColorBrush(ColorPick.SelectedColor));
         }
 

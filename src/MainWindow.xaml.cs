@@ -4,9 +4,9 @@
  * settings' font, with the date label above it in date mode. CountdownTimer never finishes by
  * itself, so a DispatcherTimer polls GetRemaining, refreshes the text and calls Finish when a
  * running countdown reaches zero; the same ticking plays the staged reminders and drives the daily
- * scheduled shutdowns, whose next time is shown under the countdown. Saved settings are applied in place, except a change of
- * transparency, which WPF takes only before a window is shown: the window is then replaced by a
- * new one. Closing stores the window's position and size.
+ * scheduled shutdowns, whose next time is shown under the countdown. Saved settings are applied in
+ * place, except a change of transparency, which WPF takes only before a window is shown: the window
+ * is then replaced by a new one. Closing stores the window's position and size.
  */
 using System;
 using System.Collections.Generic;
