@@ -3,12 +3,13 @@
  * constructor copies settings into the XAML controls, then builds reminder and shutdown rows in
  * code. Handlers on those rows write into the list items as the user types or clicks. Save_Click
  * reads the remaining fixed controls back, clamping numbers into range, updates the per-user Run
- * registry entry and passes the object to SettingsStore.Save. UpdateModeState and UpdateBgState
- * keep panel visibility and the transparency/borderless coupling consistent, and run again
- * whenever their controls change.
+ * registry entry and passes the object to SettingsStore.Save; closing any other way puts the
+ * opening values back. UpdateModeState and UpdateBgState keep panel visibility and the
+ * transparency/borderless coupling consistent, and run again whenever their controls change.
  */
 using System;
 using System.Linq;
+using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -22,15 +23,18 @@ namespace MelraNo
     {
         /// <summary>
         /// The caller's settings object, edited in place rather than copied; row handlers and the
-        /// appearance dialogs change it immediately, so those edits remain in this object even if
-        /// the dialog is cancelled.
+        /// appearance dialogs change it immediately, and OnClosed undoes those edits from
+        /// _original unless the dialog was saved.
         /// </summary>
         private readonly AppSettings _settings;
+        /// <summary>The settings as JSON when the dialog opened.</summary>
+        private readonly string _original;
 
         public SettingsWindow(AppSettings settings)
         {
             InitializeComponent();
             _settings = settings;
+            _original = JsonSerializer.Serialize(settings);
 
             // Any Mode other than "date", including null or an unknown string, selects duration
             // mode. Checking a radio here raises Mode_Checked, which runs UpdateModeState.
@@ -333,10 +337,35 @@ namespace MelraNo
         }
 
         /// <summary>
-        /// Closes with false; edits already written to the settings object by row handlers or the
-        /// appearance dialogs are not rolled back here.
+        /// Closes with false; OnClosed rolls back the edits that row handlers or the appearance
+        /// dialogs already wrote to the settings object.
         /// </summary>
         private void Cancel_Click(object sender, RoutedEventArgs e) => DialogResult = false;
+
+        /// <summary>
+        /// Unless the dialog was saved (取消, Esc or the title bar's close), every value goes back to
+        /// what it was when the dialog opened. The reminder and shutdown items are restored in
+        /// place, since the main window's ShutdownManager and reminder record hold those objects.
+        /// </summary>
+        protected override void OnClosed(EventArgs e)
+        {
+            base.OnClosed(e);
+            if (DialogResult == true) return;
+            var old = JsonSerializer.Deserialize<AppSettings>(_original)!;
+            for (int i = 0; i < _settings.Reminders.Count; i++)
+                CopyProperties(old.Reminders[i], _settings.Reminders[i]);
+            for (int i = 0; i < _settings.Shutdowns.Count; i++)
+                CopyProperties(old.Shutdowns[i], _settings.Shutdowns[i]);
+            old.Reminders = _settings.Reminders;
+            old.Shutdowns = _settings.Shutdowns;
+            CopyProperties(old, _settings);
+        }
+
+        private static void CopyProperties(object from, object to)
+        {
+            foreach (var p in from.GetType().GetProperties().Where(p => p.CanWrite))
+                p.SetValue(to, p.GetValue(from));
+        }
 
         /// <summary>
         /// Adds or removes a value under the current user's Run key; the executable path is wrapped
